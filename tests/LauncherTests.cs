@@ -15,7 +15,7 @@ public class LauncherTests : IDisposable
     private string HomeRoot => Path.Combine(dir, "home", ".local", "share", "WFHost");
     private string ExeRoot => Path.Combine(dir, "exe", "WFHost.data");
     private string TempRoot => Path.Combine(dir, "tmp", "WFHost");
-    private string Output = "";
+    private string Output { get; set; } = "";
 
     public LauncherTests()
     {
@@ -93,8 +93,11 @@ public class LauncherTests : IDisposable
         int nameLength = BitConverter.ToInt32(exe, marker + 12);
         int rawLength = marker + 16 + nameLength;
         if (field == 0) exe[marker] = (byte)'X';
-        if (field == 1) BitConverter.TryWriteBytes(exe.AsSpan(rawLength), BitConverter.ToInt32(exe, rawLength) + 1);
-        if (field == 1) reason += Encoding.UTF8.GetString(exe, marker + 16, nameLength);
+        if (field == 1)
+        {
+            BitConverter.TryWriteBytes(exe.AsSpan(rawLength), BitConverter.ToInt32(exe, rawLength) + 1);
+            reason += Encoding.UTF8.GetString(exe, marker + 16, nameLength);
+        }
         if (field == 2) BitConverter.TryWriteBytes(exe.AsSpan(rawLength + 4), 1 << 24);
         File.WriteAllBytes(Exe, exe);
 
