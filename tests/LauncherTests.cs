@@ -28,14 +28,15 @@ public class LauncherTests : IDisposable
     [Fact]
     public void FirstRunUnpacksOverLeftoversAndStartsTheApp()
     {
-        Directory.CreateDirectory(Path.Combine(OverrideRoot, "1.0.0.tmp"));
-        File.WriteAllText(Path.Combine(OverrideRoot, "1.0.0.tmp", "stray"), "");
-        Directory.CreateDirectory(Path.Combine(OverrideRoot, "1.0.0"));
-        File.WriteAllText(Path.Combine(OverrideRoot, "1.0.0", "stray"), "");
+        string target = Path.Combine(OverrideRoot, "1.0.0");
+        foreach (string leftover in new[] { target + ".tmp", target })
+        {
+            Directory.CreateDirectory(leftover);
+            File.WriteAllText(Path.Combine(leftover, "stray"), "");
+        }
 
         Assert.Equal(0, Run());
 
-        string target = Path.Combine(OverrideRoot, "1.0.0");
         string[] expected = Directory.GetFiles(StandInDir, "*", SearchOption.AllDirectories);
         Assert.Equal(expected.Length, Directory.GetFiles(target, "*", SearchOption.AllDirectories).Length);
         foreach (string file in expected)
